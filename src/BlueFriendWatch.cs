@@ -424,7 +424,7 @@ namespace BlueFriendWatch
             // Erforderlich für die Unterstützung des Windows Form-Designer
             //
             InitializeComponent();
-            string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             livingfile = exPath + "\\"+"living.liv";
 
             try
@@ -732,7 +732,7 @@ namespace BlueFriendWatch
         {
             try
             {
-                string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(exPath + "\\"+"watcheddevices.xml");
                 while (reader.Read())
                 {
@@ -779,7 +779,7 @@ namespace BlueFriendWatch
         {
             try
             {
-                string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 System.Xml.XmlTextWriter writer = new System.Xml.XmlTextWriter(exPath + "\\" + "watcheddevices.xml", System.Text.Encoding.UTF8);
                 writer.Formatting = System.Xml.Formatting.Indented;
                 writer.Indentation = 3;
@@ -827,7 +827,7 @@ namespace BlueFriendWatch
                 running = true;
                 living.Enabled = true;
                 ActualizeLivingFile();
-                string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 int waittime = cycletime / 1000;
                 System.Diagnostics.Process.Start(exPath + "\\"+"IsPowerOff.exe", waittime.ToString());
                 SaveWatchedDevices(false, false);
