@@ -5,7 +5,7 @@ namespace InTheHand.Net.Sockets
 {
     public class BluetoothDeviceInfo
     {
-        public BluetoothDeviceInfo(BluetoothAddress address, string name)
+        internal BluetoothDeviceInfo(BluetoothAddress address, string name)
         {
             DeviceAddress = address;
             DeviceName = name;
