@@ -666,6 +666,7 @@ namespace BlueFriendWatch
                         count = count * 2;
                         bdi = btc.DiscoverDevices(count, false, true, true);
                     }
+                    btc.Close();
 
                     lock (addresses)
                     {
@@ -697,12 +698,13 @@ namespace BlueFriendWatch
             if (!deviceUpdateIsNeeeded) { return; }
             deviceUpdateIsNeeeded = false;
             Update();
-            btc = new BluetoothClient();
+            BluetoothClient client = new BluetoothClient();
             lvDevices.Items.Clear();
             Cursor.Current = Cursors.WaitCursor;
-            bdi = btc.DiscoverDevices();
+            BluetoothDeviceInfo[] found = client.DiscoverDevices();
+            client.Close();
 
-            foreach (BluetoothDeviceInfo dev in bdi)
+            foreach (BluetoothDeviceInfo dev in found)
             {
                 String address_str = dev.DeviceAddress.ToString();
                 String address_name = dev.DeviceName;
@@ -730,10 +732,11 @@ namespace BlueFriendWatch
 
         private void ReadWatchedDevices()
         {
+            System.Xml.XmlTextReader reader = null;
             try
             {
                 string exPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader(exPath + "\\"+"watcheddevices.xml");
+                reader = new System.Xml.XmlTextReader(exPath + "\\"+"watcheddevices.xml");
                 while (reader.Read())
                 {
                     if (reader.NodeType == System.Xml.XmlNodeType.Element)
@@ -767,11 +770,17 @@ namespace BlueFriendWatch
 
                     }
                 }
-                reader.Close();
             }
             catch (Exception e)
             {
                 InfoLog(e.Message);
+            }
+            finally
+            {
+                if (reader != null)
+                {
+                    reader.Close();
+                }
             }
         }
 
@@ -858,12 +867,15 @@ namespace BlueFriendWatch
             {
                 bool deviceFounded = false;
                 BTWatchInfo info = (BTWatchInfo)item.Tag;
-                foreach (string address in addresses)
+                lock (addresses)
                 {
-                    if (info.get_address() == address)
+                    foreach (string address in addresses)
                     {
-                        deviceFounded = true;
-                        break;
+                        if (info.get_address() == address)
+                        {
+                            deviceFounded = true;
+                            break;
+                        }
                     }
                 }
 
@@ -936,9 +948,9 @@ namespace BlueFriendWatch
         {
 
             ListView.SelectedIndexCollection indices = lvDevicesToWatch.SelectedIndices;
-            foreach (int index in indices)
+            for (int i = indices.Count - 1; i >= 0; i--)
             {
-                lvDevicesToWatch.Items.RemoveAt(index);
+                lvDevicesToWatch.Items.RemoveAt(indices[i]);
             }
 
         }

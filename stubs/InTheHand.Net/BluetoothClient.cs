@@ -35,5 +35,10 @@ namespace InTheHand.Net.Sockets
             }
             return devices.ToArray();
         }
+
+        // The stand-in holds no connection, so closing has nothing to release.
+        public void Close()
+        {
+        }
     }
 }
