@@ -20,17 +20,15 @@ namespace BlueFriendWatch
         /// </summary>
         public static IntPtr IsInstanceRunning()
         {
-            IntPtr hWnd = IntPtr.Zero;
-
             // The class name is null, so FindWindow matches on the window title alone and any
             // top-level window titled "CFormTest" counts as a running copy. A zero handle means no
             // such window was found.
-            hWnd = FindWindow(null, "CFormTest");
+            IntPtr hWnd = FindWindow(null, "CFormTest");
 
-            if ((IntPtr.Zero == hWnd))
+            if (IntPtr.Zero == hWnd)
             {
                 return IntPtr.Zero;
-            };
+            }
             return hWnd;
         }
         /// <summary>
@@ -39,9 +37,7 @@ namespace BlueFriendWatch
         [MTAThread]
         static void Main(string[] args)
         {
-            IntPtr hWnd = IntPtr.Zero;
-
-            hWnd = IsInstanceRunning();
+            IntPtr hWnd = IsInstanceRunning();
 
             if (IntPtr.Zero != hWnd)
             {
