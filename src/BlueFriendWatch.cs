@@ -142,7 +142,7 @@ namespace BlueFriendWatch
             // mnuExit
             // 
             resources.ApplyResources(this.mnuExit, "mnuExit");
-            this.mnuExit.Click += new System.EventHandler(this.menuItem3_Click);
+            this.mnuExit.Click += new System.EventHandler(this.mnuExit_Click);
             // 
             // tabControl1
             // 
@@ -493,7 +493,7 @@ namespace BlueFriendWatch
             
 
 
-        private void menuItem3_Click(object sender, System.EventArgs e)
+        private void mnuExit_Click(object sender, System.EventArgs e)
         {
             this.Close();
             Application.Exit();

@@ -218,7 +218,7 @@ namespace BlueFriendWatch.Tests
             File.WriteAllText(livingFile, ".");
             Watch watch = Open();
             Info(watch, 0).status = 1;
-            Call(watch, "menuItem3_Click");
+            Call(watch, "mnuExit_Click");
             Application.DoEvents();
             Assert.True(watch.IsDisposed);
             Assert.False(File.Exists(livingFile));
