@@ -45,7 +45,7 @@ namespace BlueFriendWatch
         private System.Windows.Forms.Timer AfterDeviceCheckTimer;
         public InTheHand.Net.Sockets.BluetoothClient btc;
         public InTheHand.Net.Sockets.BluetoothDeviceInfo[] bdi;
-        private System.Windows.Forms.Timer deviceUpdateNeeeded;
+        private System.Windows.Forms.Timer deviceUpdateNeeded;
         private ListView lvDevicesToWatch;
         private Label label3;
         private NumericUpDown numericUpDown1;
@@ -116,7 +116,7 @@ namespace BlueFriendWatch
             this.numericUpDown1 = new System.Windows.Forms.NumericUpDown();
             this.logBox = new System.Windows.Forms.TextBox();
             this.AfterDeviceCheckTimer = new System.Windows.Forms.Timer();
-            this.deviceUpdateNeeeded = new System.Windows.Forms.Timer();
+            this.deviceUpdateNeeded = new System.Windows.Forms.Timer();
             this.swtime = new System.Windows.Forms.Timer();
             this.living = new System.Windows.Forms.Timer();
             this.tabControl1.SuspendLayout();
@@ -360,10 +360,10 @@ namespace BlueFriendWatch
             this.AfterDeviceCheckTimer.Interval = 2000;
             this.AfterDeviceCheckTimer.Tick += new System.EventHandler(this.AfterDeviceCheckTimer_Tick);
             // 
-            // deviceUpdateNeeeded
+            // deviceUpdateNeeded
             // 
-            this.deviceUpdateNeeeded.Interval = 30000;
-            this.deviceUpdateNeeeded.Tick += new System.EventHandler(this.deviceUpdateNeeeded_Tick);
+            this.deviceUpdateNeeded.Interval = 30000;
+            this.deviceUpdateNeeded.Tick += new System.EventHandler(this.deviceUpdateNeeded_Tick);
             // 
             // swtime
             // 
@@ -413,7 +413,7 @@ namespace BlueFriendWatch
         private int sw_time = 15;
         private bool sw = true;
 
-        private bool deviceUpdateIsNeeeded = true;
+        private bool deviceUpdateIsNeeded = true;
 
         public BlueFriendWatch()
         {
@@ -695,8 +695,8 @@ namespace BlueFriendWatch
             {
                 return;
             }
-            if (!deviceUpdateIsNeeeded) { return; }
-            deviceUpdateIsNeeeded = false;
+            if (!deviceUpdateIsNeeded) { return; }
+            deviceUpdateIsNeeded = false;
             Update();
             BluetoothClient client = new BluetoothClient();
             lvDevices.Items.Clear();
@@ -719,7 +719,7 @@ namespace BlueFriendWatch
             }
             Update();
             Cursor.Current = Cursors.Default;
-            this.deviceUpdateNeeeded.Enabled = true;
+            this.deviceUpdateNeeded.Enabled = true;
         }
 
         private void BlueFriendWatch_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -933,10 +933,10 @@ namespace BlueFriendWatch
 
         }
 
-        private void deviceUpdateNeeeded_Tick(object sender, EventArgs e)
+        private void deviceUpdateNeeded_Tick(object sender, EventArgs e)
         {
-            deviceUpdateNeeeded.Enabled = false;
-            deviceUpdateIsNeeeded = true;
+            deviceUpdateNeeded.Enabled = false;
+            deviceUpdateIsNeeded = true;
         }
 
         private void mnuItemcoming_Click_1(object sender, EventArgs e)
