@@ -534,7 +534,6 @@ namespace BlueFriendWatch
             item.ImageIndex = 2;
             item.ForeColor = Color.Gray;
             lvDevicesToWatch.Items.Add(item);
-            return;
         }
 
         private void mnuItemWatch_Click(object sender, EventArgs e)
@@ -713,7 +712,7 @@ namespace BlueFriendWatch
                 {
                     ListViewItem item = new ListViewItem(address_str);
                     item.SubItems.Add(address_name);
-                    item = lvDevices.Items.Add(item);
+                    lvDevices.Items.Add(item);
                 }
 
             }
@@ -957,8 +956,7 @@ namespace BlueFriendWatch
 
         private void notification1_ResponseSubmitted(object sender, ResponseSubmittedEventArgs e)
         {
-            Notification notification1;
-            notification1 = (Notification)sender;
+            Notification notification1 = (Notification)sender;
             notification1.Visible = false;
         }
 
